@@ -1,12 +1,8 @@
 using System.Drawing.Imaging;
 using UTImgProc;
-using UTMatch;
-using UTCommon;
 using System.Xml.Serialization;
 using UTTBNEC;
 using UTCollection;
-using UTAutoAlignmark.ExtModule;
-using UTRegisterWrap;
 
 namespace UTAutoAlignmark
 {
