@@ -37,5 +37,17 @@ namespace UTAutoAlignmark.Tests
             AutoAlignmark.AutoROIData data = Scene.Learn(scene.Image(), Scene.Blank(scene.W, scene.H, 8), param);
             Assert.All(distinct, p => Assert.Contains(data.AutoROIs.Concat(data.CompareRanges), r => r.Contains(p)));
         }
+
+        [Fact]
+        public void TheHarrisCornerModeFindsMarksAtCorneredShapes()
+        {
+            List<Point> distinct, repeated;
+            Scene scene = Scene.Marks(out distinct, out repeated);
+            AutoAlignmark.AutoRoIParam param = Scene.Param();
+            param.BSGroupROIParam.BSGroupROI = false;
+            param.ConerROIParam.ConerMode = ConerRoIMode.HarrirConer;
+            AutoAlignmark.AutoROIData data = Scene.Learn(scene.Image(), Scene.Blank(scene.W, scene.H, 8), param);
+            Assert.All(distinct, p => Assert.Contains(data.AutoROIs.Concat(data.CompareRanges), r => r.Contains(p)));
+        }
     }
 }
