@@ -14,5 +14,25 @@ namespace UTAutoAlignmark.Tests
             param.ShowDebugParam(false);
             Assert.False(TypeDescriptor.GetProperties(param)["SaveDebugImg"].IsBrowsable);
         }
+
+        static string Summary(object value)
+        {
+            return TypeDescriptor.GetConverter(value).ConvertToString(value);
+        }
+
+        [Fact]
+        public void CollapsedRowsShowWhetherTheBSAndCornerSearchesAreOn()
+        {
+            AutoAlignmark.AutoRoIParam param = new AutoAlignmark.AutoRoIParam();
+            Assert.Equal("V", Summary(param.BSGroupROIParam));
+            Assert.Equal("V", Summary(param.ConerROIParam));
+            param.BSGroupROIParam.BSGroupROI = false;
+            param.ConerROIParam.ConerROI = false;
+            Assert.Equal("X", Summary(param.BSGroupROIParam));
+            Assert.Equal("X", Summary(param.ConerROIParam));
+            Assert.Equal("", Summary(param));
+            Assert.Equal("", Summary(param.RegisterParam));
+            Assert.Equal("", Summary(param.RegisterParam.MatchFindUniROI));
+        }
     }
 }
