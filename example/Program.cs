@@ -16,10 +16,11 @@ static class Program
         {
             Console.WriteLine("usage: Example.exe CAM_IMAGE BS_REGION_IMAGE IMAGE_TO_REGISTER [PARAM.xml] [OUT_FOLDER]");
             Console.WriteLine("  grey-level BMP or PNG files; the BS region image is 255 where the BS region is.");
+            Console.WriteLine("  PARAM.xml \"\" keeps the default settings; OUT_FOLDER defaults to this folder.");
             return 1;
         }
         AutoAlignmark.AutoRoIParam param = new AutoAlignmark.AutoRoIParam();
-        if (args.Length > 3 && !param.Load(args[3]))
+        if (args.Length > 3 && args[3] != "" && !param.Load(args[3]))
         {
             Console.WriteLine("cannot read the parameters " + args[3]);
             return 1;

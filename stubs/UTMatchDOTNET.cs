@@ -25,7 +25,7 @@ namespace UTMatchDOTNET
         int nearX = -1, nearY = -1;
         // Not set: the library settings' own default (ParamFindUniROI.MinReducedArea).
         int minReducedArea = 64;
-        float[,] pattern;
+        Plane pattern;
         List<MatchPosition> positions = new List<MatchPosition>();
 
         public void SetMinScore(float score) { this.minScore = score; }
@@ -38,7 +38,7 @@ namespace UTMatchDOTNET
         /// <summary>Learns the pixels of img's ROI as the pattern.</summary>
         public void LearnPattern(ImgInfo img)
         {
-            this.pattern = ToFloat(Pixels.Read(img));
+            this.pattern = Plane.Read(img, IntPtr.Zero, 0);
         }
 
         /// <summary>
@@ -47,24 +47,23 @@ namespace UTMatchDOTNET
         /// </summary>
         public bool LearnPatternEx(ImgInfo img, IntPtr buf, long len)
         {
-            byte[,] a = Pixels.Read(img);
-            if (len < a.Length)
+            ROIInfo r = Pixels.Region(img);
+            if (len < (long)r.width * r.height)
                 return false;
-            this.pattern = ToFloat(ThroughBuffer(a, buf));
+            this.pattern = Plane.Read(img, buf, len);
             return true;
         }
 
         /// <summary>Searches img's ROI for the learned pattern.</summary>
         public void Match(ImgInfo img)
         {
-            this.Search(ToFloat(Pixels.Read(img)));
+            this.Search(Plane.Read(img, IntPtr.Zero, 0));
         }
 
         /// <summary>As Match, with the window copied into the caller's buffer when it fits there.</summary>
         public void MatchEx(ImgInfo img, IntPtr buf, long len)
         {
-            byte[,] a = Pixels.Read(img);
-            this.Search(ToFloat(len >= a.Length ? ThroughBuffer(a, buf) : a));
+            this.Search(Plane.Read(img, buf, len));
         }
 
         public void Dispose()
@@ -73,122 +72,129 @@ namespace UTMatchDOTNET
             this.positions.Clear();
         }
 
-        static byte[,] ThroughBuffer(byte[,] a, IntPtr buf)
+        /// <summary>Grey levels row by row.</summary>
+        sealed class Plane
         {
-            int h = a.GetLength(0), w = a.GetLength(1);
-            byte[] row = new byte[w];
-            byte[,] back = new byte[h, w];
-            for (int y = 0; y < h; y++)
+            public readonly float[] v;
+            public readonly int w, h;
+
+            public Plane(int w, int h)
             {
-                for (int x = 0; x < w; x++)
-                    row[x] = a[y, x];
-                Marshal.Copy(row, 0, buf + y * w, w);
-                Marshal.Copy(buf + y * w, row, 0, w);
-                for (int x = 0; x < w; x++)
-                    back[y, x] = row[x];
+                this.w = w;
+                this.h = h;
+                this.v = new float[w * h];
             }
-            return back;
+
+            /// <summary>
+            /// The pixels of img's ROI; when buf holds len >= their count, they are copied there
+            /// first and read back from it.
+            /// </summary>
+            public static unsafe Plane Read(ImgInfo img, IntPtr buf, long len)
+            {
+                ROIInfo r = Pixels.Region(img);
+                Plane p = new Plane(r.width, r.height);
+                bool viaBuffer = buf != IntPtr.Zero && len >= (long)r.width * r.height;
+                for (int y = 0; y < r.height; y++)
+                {
+                    byte* src = Pixels.At(img, r.orgx, r.orgy + y);
+                    if (viaBuffer)
+                    {
+                        byte* row = (byte*)buf + (long)y * r.width;
+                        for (int x = 0; x < r.width; x++)
+                            row[x] = src[x];
+                        src = row;
+                    }
+                    for (int x = 0; x < r.width; x++)
+                        p.v[y * r.width + x] = src[x];
+                }
+                return p;
+            }
+
+            /// <summary>Each pixel the mean of a 2 x 2 block; an odd last row or column is dropped.</summary>
+            public Plane Reduce()
+            {
+                Plane r = new Plane(this.w / 2, this.h / 2);
+                for (int y = 0; y < r.h; y++)
+                    for (int x = 0; x < r.w; x++)
+                    {
+                        int i = 2 * y * this.w + 2 * x;
+                        r.v[y * r.w + x] = (this.v[i] + this.v[i + 1] + this.v[i + this.w] + this.v[i + this.w + 1]) / 4;
+                    }
+                return r;
+            }
         }
 
-        static float[,] ToFloat(byte[,] a)
+        /// <summary>An image and the pattern with its mean taken away, at one size.</summary>
+        sealed class Level
         {
-            float[,] f = new float[a.GetLength(0), a.GetLength(1)];
-            for (int y = 0; y < a.GetLength(0); y++)
-                for (int x = 0; x < a.GetLength(1); x++)
-                    f[y, x] = a[y, x];
-            return f;
-        }
+            readonly Plane img;
+            readonly float[] pat;
+            readonly int pw, ph;
+            readonly double patNorm;
+            public readonly int MaxX, MaxY;
 
-        /// <summary>Each pixel the mean of a 2 x 2 block; an odd last row or column is dropped.</summary>
-        static float[,] Reduce(float[,] a)
-        {
-            int h = a.GetLength(0) / 2, w = a.GetLength(1) / 2;
-            float[,] r = new float[h, w];
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                    r[y, x] = (a[2 * y, 2 * x] + a[2 * y, 2 * x + 1] + a[2 * y + 1, 2 * x] + a[2 * y + 1, 2 * x + 1]) / 4;
-            return r;
-        }
-
-        /// <summary>A pattern with its mean taken away, and the image's integral sums, at one size.</summary>
-        class Level
-        {
-            public float[,] img, pat;
-            public double patNorm;
-            public double[,] sum, sumSq;
-
-            public Level(float[,] img, float[,] pat)
+            public Level(Plane img, Plane pat)
             {
                 this.img = img;
-                int ph = pat.GetLength(0), pw = pat.GetLength(1);
-                double mean = 0;
-                foreach (float v in pat)
-                    mean += v;
-                mean /= pat.Length;
-                this.pat = new float[ph, pw];
-                for (int y = 0; y < ph; y++)
-                    for (int x = 0; x < pw; x++)
-                    {
-                        this.pat[y, x] = (float)(pat[y, x] - mean);
-                        this.patNorm += this.pat[y, x] * (double)this.pat[y, x];
-                    }
-                int h = img.GetLength(0), w = img.GetLength(1);
-                this.sum = new double[h + 1, w + 1];
-                this.sumSq = new double[h + 1, w + 1];
-                for (int y = 0; y < h; y++)
-                    for (int x = 0; x < w; x++)
-                    {
-                        double v = img[y, x];
-                        this.sum[y + 1, x + 1] = v + this.sum[y, x + 1] + this.sum[y + 1, x] - this.sum[y, x];
-                        this.sumSq[y + 1, x + 1] = v * v + this.sumSq[y, x + 1] + this.sumSq[y + 1, x] - this.sumSq[y, x];
-                    }
+                this.pw = pat.w;
+                this.ph = pat.h;
+                this.MaxX = img.w - pat.w;
+                this.MaxY = img.h - pat.h;
+                double mean = pat.v.Average();
+                this.pat = new float[pat.v.Length];
+                for (int i = 0; i < this.pat.Length; i++)
+                {
+                    this.pat[i] = (float)(pat.v[i] - mean);
+                    this.patNorm += this.pat[i] * (double)this.pat[i];
+                }
             }
-
-            public int MaxX { get { return this.img.GetLength(1) - this.pat.GetLength(1); } }
-            public int MaxY { get { return this.img.GetLength(0) - this.pat.GetLength(0); } }
 
             /// <summary>Normalized correlation of the pattern with the image at (x, y), below 0 taken as 0.</summary>
             public float Score(int x, int y)
             {
-                int ph = this.pat.GetLength(0), pw = this.pat.GetLength(1);
-                double n = ph * pw;
-                double s = this.sum[y + ph, x + pw] - this.sum[y, x + pw] - this.sum[y + ph, x] + this.sum[y, x];
-                double s2 = this.sumSq[y + ph, x + pw] - this.sumSq[y, x + pw] - this.sumSq[y + ph, x] + this.sumSq[y, x];
-                double var = s2 - s * s / n;
+                double s = 0, s2 = 0, cross = 0;
+                float[] v = this.img.v;
+                for (int j = 0; j < this.ph; j++)
+                {
+                    int row = (y + j) * this.img.w + x, prow = j * this.pw;
+                    for (int i = 0; i < this.pw; i++)
+                    {
+                        float p = v[row + i];
+                        s += p;
+                        s2 += p * p;
+                        cross += p * this.pat[prow + i];
+                    }
+                }
+                double var = s2 - s * s / this.pat.Length;
                 if (var <= 1e-6 || this.patNorm <= 1e-6)
                     return 0;
-                double cross = 0;
-                for (int j = 0; j < ph; j++)
-                    for (int i = 0; i < pw; i++)
-                        cross += this.img[y + j, x + i] * this.pat[j, i];
                 return (float)Math.Max(0, Math.Min(1, cross / Math.Sqrt(var * this.patNorm)));
             }
         }
 
         /// <summary>
         /// Scores every position on the smallest reduction whose pattern keeps at least
-        /// minReducedArea pixels, takes its local maxima, and refines each one size up at a time
-        /// within 2 px. Hits under the minimum score, or near a better hit, are dropped.
+        /// minReducedArea pixels and takes its best local maxima. Each is refined one size up at
+        /// a time within 2 px, and dropped when it falls under half the minimum score. Hits under
+        /// the minimum score, or near a better hit, are dropped.
         /// </summary>
-        void Search(float[,] window)
+        void Search(Plane window)
         {
             this.positions = new List<MatchPosition>();
-            if (this.pattern == null || this.pattern.Length == 0 || window.Length == 0 ||
-                this.pattern.GetLength(0) > window.GetLength(0) || this.pattern.GetLength(1) > window.GetLength(1))
+            if (this.pattern == null || this.pattern.v.Length == 0 || this.pattern.h > window.h || this.pattern.w > window.w)
                 return;
 
             List<Level> levels = new List<Level>();
-            float[,] img = window, pat = this.pattern;
+            Plane img = window, pat = this.pattern;
             levels.Add(new Level(img, pat));
-            while ((pat.GetLength(0) / 2) * (pat.GetLength(1) / 2) >= Math.Max(this.minReducedArea, 1))
+            while ((pat.w / 2) * (pat.h / 2) >= Math.Max(this.minReducedArea, 1))
             {
-                img = Reduce(img);
-                pat = Reduce(pat);
+                img = img.Reduce();
+                pat = pat.Reduce();
                 levels.Add(new Level(img, pat));
             }
 
-            // All positions on the smallest size; a local maximum there is a candidate. Scores at
-            // a reduced size run lower than at full size, hence the lower bar.
+            // Scores at a reduced size run lower than at full size, hence the lower bar there.
             Level top = levels[levels.Count - 1];
             float bar = levels.Count > 1 ? this.minScore / 2 : this.minScore;
             float[,] map = new float[top.MaxY + 1, top.MaxX + 1];
@@ -208,13 +214,13 @@ namespace UTMatchDOTNET
                     if (peak)
                         candidates.Add(new MatchPosition { xLeft = x, yTop = y, fScore = v });
                 }
-            candidates = candidates.OrderByDescending(c => c.fScore).Take(32 + 8 * this.maxPositions).ToList();
+            candidates = candidates.OrderByDescending(c => c.fScore).Take(8 + 4 * this.maxPositions).ToList();
 
-            foreach (MatchPosition c in candidates)
+            for (int l = levels.Count - 2; l >= 0; l--)
             {
-                for (int l = levels.Count - 2; l >= 0; l--)
+                Level lv = levels[l];
+                foreach (MatchPosition c in candidates)
                 {
-                    Level lv = levels[l];
                     int bx = c.xLeft * 2, by = c.yTop * 2;
                     c.fScore = -1;
                     for (int y = Math.Max(0, by - 2); y <= Math.Min(lv.MaxY, by + 3); y++)
@@ -229,10 +235,11 @@ namespace UTMatchDOTNET
                             }
                         }
                 }
+                candidates = candidates.Where(c => c.fScore >= bar).ToList();
             }
 
-            int nx = this.nearX >= 0 ? this.nearX : this.pattern.GetLength(1) / 2;
-            int ny = this.nearY >= 0 ? this.nearY : this.pattern.GetLength(0) / 2;
+            int nx = this.nearX >= 0 ? this.nearX : this.pattern.w / 2;
+            int ny = this.nearY >= 0 ? this.nearY : this.pattern.h / 2;
             foreach (MatchPosition c in candidates.Where(c => c.fScore >= this.minScore).OrderByDescending(c => c.fScore))
             {
                 if (this.positions.Count >= this.maxPositions)
