@@ -54,10 +54,18 @@ namespace UTAutoAlignmark.Tests
             Scene.Learn(scene.Image(), Scene.Blank(scene.W, scene.H, 8), param);
             Assert.Empty(Directory.GetFiles(quiet));
 
-            string folder = Folder();
-            param.SaveDebugImg = true;
+            // The per-step Debug flags show in the property grid while SaveDebugImg is hidden.
+            string steps = Folder();
             param.BSGroupROIParam.Debug = true;
             param.ConerROIParam.Debug = true;
+            Scene.Learn(scene.Image(), Scene.Blank(scene.W, scene.H, 8), param);
+            Assert.False(File.Exists(Path.Combine(steps, "0015_AutoROI_cam.bmp")));
+            foreach (string name in new[] { "0015_BSGroup_cam.bmp", "0015_ConerGroupcam.bmp" })
+                using (Bitmap bmp = new Bitmap(Path.Combine(steps, name)))
+                    Assert.Equal(new Size(scene.W, scene.H), bmp.Size);
+
+            string folder = Folder();
+            param.SaveDebugImg = true;
             Scene.Learn(scene.Image(), Scene.Blank(scene.W, scene.H, 8), param);
             foreach (string name in new[] { "0015_BSGroup_cam.bmp", "0015_Conercam.bmp", "0015_ConerGroupcam.bmp", "0015_AutoROI_cam.bmp" })
                 using (Bitmap bmp = new Bitmap(Path.Combine(folder, name)))
