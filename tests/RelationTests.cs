@@ -1,10 +1,17 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using Xunit;
 
 namespace UTAutoAlignmark.Tests
 {
+    /// <summary>Runs alone, after the other tests, as one of its tests reads the process's memory.</summary>
+    [CollectionDefinition(nameof(RelationTests), DisableParallelization = true)]
+    public class RelationCollection { }
+
+    [Collection(nameof(RelationTests))]
     public class RelationTests
     {
         static readonly Size Shift = new Size(23, -17);
@@ -64,6 +71,37 @@ namespace UTAutoAlignmark.Tests
             AutoAlignmark.ImageRelation(scene.Image(Shift.Width, Shift.Height), scene.Image(), null, null, data, ref ptOrg, ref ptStandard, ref scores);
 
             AssertPairsDifferByTheShift(data, ptOrg, ptStandard, scores);
+        }
+
+        [Fact]
+        public void AmbiguousCandidatesLeaveNoImageBehind()
+        {
+            // The registered image holds the compare range's cross twice, so pass 1 weighs two
+            // candidates, each with a compare image of the reference's size.
+            Scene reference = new Scene(2000, 2000), moved = new Scene(2000, 2000);
+            reference.Cross(1000, 1000, 36);
+            moved.Cross(1010, 995, 36);
+            moved.Cross(1110, 995, 36);
+            AutoAlignmark.AutoROIData data = new AutoAlignmark.AutoROIData();
+            data.CompareRanges.Add(new Rectangle(990, 990, 56, 56));
+            data.autoRoIParam.RegisterParam.MatchFindUniROI.ROISearch_ext = 150;
+            UTCommonDOTNET.ImgInfo infoStandard = reference.Image(), infoOrg = moved.Image();
+            List<PointF> ptOrg = new List<PointF>(), ptStandard = new List<PointF>();
+            List<float> scores = new List<float>();
+            Func<long> memory = () =>
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                return Process.GetCurrentProcess().WorkingSet64;
+            };
+
+            AutoAlignmark.ImageRelation(infoOrg, infoStandard, null, null, data, ref ptOrg, ref ptStandard, ref scores);
+            long before = memory();
+            for (int i = 0; i < 5; i++)
+                AutoAlignmark.ImageRelation(infoOrg, infoStandard, null, null, data, ref ptOrg, ref ptStandard, ref scores);
+
+            // Two images of 4 MB a call would add 40 MB.
+            Assert.True(memory() - before < 10 << 20);
         }
     }
 }
